@@ -1,7 +1,7 @@
 namespace Norrora.RDWeb
 {
     using HttpContext;
-    using IIS.MFA;
+    using Norrora.IIS.MFA;
     using log4net;
     using MFA;
 

@@ -14,7 +14,7 @@ namespace Norrora.RDWeb.OS
     {
         public static void HandleIEModeOnEdge(HttpApplication app, HttpRequestBase currentRequest, ILog log)
         {
-            if (HttpContext.Current?.Request?.Browser.Type.ToUpper() == "INTERNETEXPLORER11")
+            if (System.Web.HttpContext.Current?.Request?.Browser.Type.ToUpper() == "INTERNETEXPLORER11")
             {
                 log.DebugFormat("Detected IE MODE! Refreshing");
                 log.DebugFormat("callbackUrl: {0}", currentRequest.RawUrl.Split('?')[0]);

@@ -41,6 +41,7 @@ namespace Norrora.RDWeb.Settings
         public string ProxyUser { get; set; }
         public string ProxyPassword { get; set; }
         public int ProxyMode { get; set; }
+        public string CallbckUrlPort { get; set; }
 
         public override string ToString()
         {

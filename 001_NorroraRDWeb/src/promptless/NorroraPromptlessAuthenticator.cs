@@ -10,8 +10,6 @@ using System;
 using System.Diagnostics;
 using Norrora.Sdk.Core;
 using Norrora.Sdk.TwoFactor;
-using Norrora.Sdk.TwoFactor.ApiCalls;
-using Norrora.Sdk.TwoFactor.AuthSession;
 using Norrora.Sdk.Core.Logging;
 using log4net;
 using Newtonsoft.Json;

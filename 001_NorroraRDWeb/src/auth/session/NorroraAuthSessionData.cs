@@ -1,5 +1,4 @@
 using System.Web;
-using Norrora.Sdk.TwoFactor.Callback;
 
 namespace Norrora.RDWeb.auth.session
 {
