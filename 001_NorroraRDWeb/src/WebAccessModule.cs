@@ -265,6 +265,7 @@ namespace Norrora.RDWeb
                     {
                         log.DebugFormat("Detecting browser: {0}, {1}", System.Web.HttpContext.Current?.Request?.Browser.Type.ToUpper(), System.Web.HttpContext.Current?.Request?.Browser.MajorVersion);
                         norroraCallback.Call();
+                        EdgeIEMode.HandleIEModeOnEdge(app, currentRequest, log);
                     }
                     else
                     {

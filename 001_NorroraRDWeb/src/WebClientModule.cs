@@ -258,7 +258,7 @@ namespace Norrora.RDWeb
         }
 
         private bool isNorroraStateRequest(HttpRequestWrapper currentRequest) {
-            return currentRequest.Url.ToString().ToLower().EndsWith("norrora/rublonstate.aspx");
+            return currentRequest.Url.ToString().ToLower().EndsWith("norrora/norrorastate.aspx");
         }
 
         private bool isNorroraClearSessionRequest(HttpRequestWrapper currentRequest)

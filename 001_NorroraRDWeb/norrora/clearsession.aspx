@@ -1,0 +1,2 @@
+<%@ Page Language="C#" %>
+<%-- Answered by WebClientModule: deletes the auth session of header x-norrora-session. --%>
