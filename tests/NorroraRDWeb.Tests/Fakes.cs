@@ -89,12 +89,17 @@ namespace NorroraRDWeb.Tests
     /// <summary>The 2FA service stand-in, run as its own process.</summary>
     class ServiceProcess : IDisposable
     {
-        public readonly int Port = TestEnvironment.FreePort();
+        public readonly int Port;
         public string Url => "http://127.0.0.1:" + Port;
         private readonly Process process;
 
-        public ServiceProcess(string token, string secret, params string[] extra)
+        public ServiceProcess(string token, string secret, params string[] extra) : this(token, secret, TestEnvironment.FreePort(), extra)
         {
+        }
+
+        public ServiceProcess(string token, string secret, int port, params string[] extra)
+        {
+            Port = port;
             string exe = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NorroraService.exe");
             process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" -p {Port} -t {token} -s {secret} " + string.Join(" ", extra))
             {
