@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using Xunit;
 
@@ -121,17 +122,25 @@ namespace NorroraRDWeb.Tests
         }
     }
 
-    public class WebAccessDenyModeTests
+    /// <summary>The host example with FailMode deny and a maxNorroraAuthWaitTime of 15 s.</summary>
+    public class DenyModeHost : HostExample
     {
-        class DenyModeHost : HostExample
+        public DenyModeHost() : base(new Dictionary<string, string> { ["NORRORA_FAIL_MODE"] = "deny", ["NORRORA_MAX_WAIT"] = "15" }) { }
+    }
+
+    public class DenyModeTests : IClassFixture<DenyModeHost>
+    {
+        private readonly DenyModeHost host;
+
+        public DenyModeTests(DenyModeHost host)
         {
-            public DenyModeHost() : base(new Dictionary<string, string> { ["NORRORA_FAIL_MODE"] = "deny" }) { }
+            this.host = host;
         }
 
         [Fact]
         public void ServiceDownInDenyModeEndsOnTheErrorPage()
         {
-            using (var host = new DenyModeHost())
+            try
             {
                 host.ReplaceService(null, null);
                 var browser = host.SignIn("CORP\\alice", "alice-pass");
@@ -139,6 +148,20 @@ namespace NorroraRDWeb.Tests
                 Assert.Contains("/RDWeb/norrora/error.aspx?errorId=", error);
                 Assert.False(browser.HasSecondFactorCookie);
             }
+            finally
+            {
+                host.RestoreService();
+            }
+        }
+
+        [Fact]
+        public void WebClientRequestWithNoAnswerTimesOutWith403AndErrorId()
+        {
+            var browser = host.SignIn("CORP\\alice", "alice-pass");
+            var response = WebClientTests.signIn(host, browser, "timeout-1").Result;
+            Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+            string errorId = response.Headers.GetValues("rErrorId").Single();
+            Assert.Contains("Error:" + errorId + ": Blocking access", host.Log);
         }
     }
 }
