@@ -5,7 +5,8 @@
 # Settings (environment): RDWEB_PORT (8443), NORRORA_SERVICE_PORT (8081), RDWEB_FASTCGI_PORT (9000),
 # RDWEB_RUN_DIR (/tmp/norrora-rdweb), NORRORA_FAIL_MODE (bypass), NORRORA_SEND_UPN (0),
 # NORRORA_MAX_WAIT (600 s), NORRORA_SYSTEM_TOKEN and NORRORA_SECRET_KEY (made at start),
-# NORRORA_BYPASSED_USER (CORP\carol), RDWEB_SKIP_BUILD (set: don't build first).
+# NORRORA_BYPASSED_USER (CORP\carol), NORRORA_PROXY_MODE (0) and NORRORA_PROXY_HOST, _PORT, _USER,
+# _PASSWORD (the proxy key, written when a host is given), RDWEB_SKIP_BUILD (set: don't build first).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 root=$(cd "$here/../.." && pwd)
@@ -60,9 +61,21 @@ cat > "$settings/values.xml" <<VALUES
 <value name="maxNorroraAuthWaitTime" type="string">${NORRORA_MAX_WAIT:-600}</value>
 <value name="SessionDataDir" type="string">$run/sessions</value>
 <value name="NorroraAuthAppPath" type="string">$root/stubs/NorroraAuthenticator/bin/Debug/net48/NorroraAuthenticator.exe</value>
+<value name="ProxyMode" type="string">${NORRORA_PROXY_MODE:-0}</value>
 <value name="logConfigurationFile" type="string">$root/001_NorroraRDWeb/log4net.config</value>
 </values>
 VALUES
+if [ -n "${NORRORA_PROXY_HOST:-}" ]; then
+    mkdir -p "$MONO_REGISTRY_PATH/LocalMachine/software/norrora/norroraproxysettings"
+    cat > "$MONO_REGISTRY_PATH/LocalMachine/software/norrora/norroraproxysettings/values.xml" <<VALUES
+<values>
+<value name="ProxyHost" type="string">$NORRORA_PROXY_HOST</value>
+<value name="ProxyPort" type="string">${NORRORA_PROXY_PORT:-0}</value>
+<value name="ProxyUsername" type="string">${NORRORA_PROXY_USER:-}</value>
+<value name="ProxyPassword" type="string">${NORRORA_PROXY_PASSWORD:-}</value>
+</values>
+VALUES
+fi
 $tools secretSessionKey -o generate -r 'SOFTWARE\Norrora\RDWeb' -n secretSessionKey >/dev/null
 $tools secretSessionKey -o generate -r 'SOFTWARE\Norrora\RDWeb' -n secretStorageKey >/dev/null
 

@@ -5,6 +5,8 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Principal;
+using System.Text;
+using System.Threading.Tasks;
 using System.Web;
 using Microsoft.Win32;
 using Norrora.RDWeb.Settings;
@@ -107,6 +109,30 @@ namespace NorroraRDWeb.Tests
                 RedirectStandardOutput = true
             });
             process.StandardOutput.ReadLine();
+            Task.Run(() =>
+            {
+                string line;
+                while ((line = process.StandardOutput.ReadLine()) != null)
+                {
+                    lock (output)
+                    {
+                        output.AppendLine(line);
+                    }
+                }
+            });
+        }
+
+        private readonly StringBuilder output = new StringBuilder();
+
+        public string Output
+        {
+            get
+            {
+                lock (output)
+                {
+                    return output.ToString();
+                }
+            }
         }
 
         /// <summary>Chooses on the prompt page and returns where the service sends the browser.</summary>

@@ -21,6 +21,23 @@ namespace NorroraRDWeb.Tests
         public readonly string RunDir = Path.Combine(TestEnvironment.RegistryPath, "host-" + Guid.NewGuid().ToString("N"));
         public string Base => "https://127.0.0.1:" + Port;
         public string Log => File.ReadAllText(Path.Combine(RunDir, "logs", "norrora.log"));
+        public string ServiceLog => replacement?.Output ?? File.ReadAllText(Path.Combine(RunDir, "logs", "service.log"));
+
+        /// <summary>Waits for the service to log the prompt of a new transaction for this user.</summary>
+        public string NextPrompt(string user, string logBefore)
+        {
+            for (int i = 0; i < 150; i++)
+            {
+                string log = ServiceLog;
+                var match = Regex.Match(log.Length >= logBefore.Length && log.StartsWith(logBefore) ? log.Substring(logBefore.Length) : log, "Prompt for " + Regex.Escape(user) + ": (\\S+)");
+                if (match.Success)
+                {
+                    return match.Groups[1].Value;
+                }
+                System.Threading.Thread.Sleep(200);
+            }
+            throw new TimeoutException("no prompt for " + user);
+        }
         private readonly Process script;
         private ServiceProcess replacement;
 

@@ -155,6 +155,21 @@ namespace NorroraRDWeb.Tests
         }
 
         [Fact]
+        public void FeedWithTheServiceDownInDenyModeGives403()
+        {
+            try
+            {
+                host.ReplaceService(null, null);
+                var browser = host.SignIn("CORP\\alice", "alice-pass");
+                Assert.Equal(HttpStatusCode.Forbidden, browser.Get(FeedTests.Feed).StatusCode);
+            }
+            finally
+            {
+                host.RestoreService();
+            }
+        }
+
+        [Fact]
         public void WebClientRequestWithNoAnswerTimesOutWith403AndErrorId()
         {
             var browser = host.SignIn("CORP\\alice", "alice-pass");
