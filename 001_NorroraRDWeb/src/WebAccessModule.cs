@@ -204,7 +204,7 @@ namespace Norrora.RDWeb
         }
 
         /// <summary>
-        /// If request to logout is detected (address in url) - sign out from Rublonn as well - by peforming expire state action
+        /// If request to logout is detected (address in url) - sign out from Norrora as well - by peforming expire state action
         /// </summary>
         /// <param name="url">checked url</param>
         /// <param name="context">HTTP context (to access session)</param>

@@ -58,6 +58,17 @@ namespace NorroraRDWeb.Tests
             promptFor("CORP\\alice", "alice-pass");
         }
 
+        [Fact]
+        public void ApprovedCallbackInEdgesIEModeRedirectsToItsPathWithoutTheQuery()
+        {
+            var (browser, prompt) = promptFor("CORP\\alice", "alice-pass");
+            string callback = browser.Choose(prompt, "ok");
+            var back = browser.Get(callback, new Dictionary<string, string> { ["User-Agent"] = "Mozilla/5.0 (Windows NT 10.0; WOW64; Trident/7.0; rv:11.0) like Gecko" });
+            Assert.Equal(HttpStatusCode.Found, back.StatusCode);
+            Assert.Equal(new System.Uri(callback).AbsolutePath, browser.Location(back));
+            Assert.True(browser.HasSecondFactorCookie);
+        }
+
         [Theory]
         [InlineData("error")]
         [InlineData("cancel")]
