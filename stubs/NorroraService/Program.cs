@@ -127,9 +127,10 @@ namespace NorroraService
                         return;
                     }
                     string id = Guid.NewGuid().ToString("N");
+                    string prompt = publicUrl + "/prompt/" + id;
                     transactions[id] = new Transaction { Request = request };
-                    writeResult(context, path.EndsWith("init") ? (JToken)(publicUrl + "/prompt/" + id) : id);
-                    Console.WriteLine("Prompt for " + request.Value<string>("username") + ": " + publicUrl + "/prompt/" + id);
+                    writeResult(context, path.EndsWith("init") ? prompt : id);
+                    Console.WriteLine("Prompt for " + request.Value<string>("username") + ": " + prompt);
                     return;
                 case "/api/transaction/status":
                     if (transactions.TryGetValue(request.Value<string>("transactionId") ?? "", out var pending))

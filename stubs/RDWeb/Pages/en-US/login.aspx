@@ -5,7 +5,7 @@
 
     void Page_Load(object sender, EventArgs e)
     {
-        if (IsPostBack || Request.HttpMethod == "POST")
+        if (Request.HttpMethod == "POST")
         {
             string user = Request.Form["DomainUserName"];
             if (FormsAuthentication.Authenticate(user, Request.Form["UserPass"]))
