@@ -58,6 +58,7 @@ namespace NorroraRDWeb.Tests
             Assert.Equal("proxy.local", settings.ProxyHost);
             Assert.Equal(8080, settings.ProxyPort);
             Assert.Equal("bob", settings.ProxyUser);
+            Assert.True(load("SendUPNText", key => key.SetValue("sendUPN", "1")).SendUPNAsUserName);
         }
 
         [Theory]

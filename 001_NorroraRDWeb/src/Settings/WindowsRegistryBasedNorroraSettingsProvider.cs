@@ -211,7 +211,7 @@ namespace Norrora.RDWeb.Settings
         /// other number logs a warning and returns false.
         /// </summary>
         private bool getSendUPNAsUsernameSetting(RegistryKey keyHandle) {
-            var sendUPN = (int) keyHandle.GetValue(GetActualSettingName(keyHandle, "sendUPN"), 0);
+            var sendUPN = getIntSetting(keyHandle, "sendUPN", 0);
             if (sendUPN == 1) {
                 return true;
             } else if (sendUPN != 0) {
