@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Norrora.RDWeb.auth.session;
+using Norrora.RDWeb.Settings;
+using Norrora.RDWeb.WebClient;
 using Xunit;
 
 namespace NorroraRDWeb.Tests
@@ -95,6 +99,21 @@ namespace NorroraRDWeb.Tests
             Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
             Assert.Contains("Second factor not finished properly", browser.Text(response));
             Assert.False(browser.HasSecondFactorCookie);
+        }
+
+        [Fact]
+        public void WaiterKeepsASessionApprovedDuringTheLastInterval()
+        {
+            var settings = new StaticNorroraSettingsProvider(TestEnvironment.Settings(Directory.CreateDirectory(Path.Combine(TestEnvironment.RegistryPath, "waiter")).FullName));
+            var session = AuthSession.getById("late", new FakeContext(), settings);
+            session.storeData(new NorroraAuthSessionData("https://prompt", AuthStatus.InProgress));
+            var approval = Task.Run(() =>
+            {
+                Thread.Sleep(100);
+                session.storeData(new NorroraAuthSessionData("https://prompt", AuthStatus.Authenticated));
+            });
+            new NorroraAuthFinishedWaiter(500, 200).wait(session);
+            approval.Wait();
         }
     }
 }

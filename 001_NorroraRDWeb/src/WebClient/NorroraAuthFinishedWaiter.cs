@@ -41,7 +41,7 @@ namespace Norrora.RDWeb.WebClient
                 Thread.Sleep(waitBetweenChecks);
                 log.DebugFormat("Checking auth result of a session: {0}", norroraAuthSession.sessionId);
                 norroraSessionData = norroraAuthSession.getSessionData();
-                if (DateTime.Now.Subtract(startTime).TotalMilliseconds > getRequestTimeoutInMS())
+                if (norroraSessionData.AuthStatus == AuthStatus.InProgress && DateTime.Now.Subtract(startTime).TotalMilliseconds > getRequestTimeoutInMS())
                 {
                     throw new WaitTimeoutException("Timeout occurred: " + getRequestTimeoutInMS() + " ms. while waiting for Norrora authentication to be finished");
                 }
