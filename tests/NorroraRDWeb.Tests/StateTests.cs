@@ -34,6 +34,21 @@ namespace NorroraRDWeb.Tests
             Assert.Throws<ExpiredToken>(() => handler().getPayload(old));
         }
 
+        [Fact]
+        public void TokenIssuedUnderAnotherCalendarIsValid()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("ar-SA");
+                Assert.Equal("alice|norrora", handler().getPayload(handler().createTokenForPayload("alice|norrora")));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
         class FixedTime : ITokenLifeTimeManager
         {
             private readonly string time;

@@ -22,7 +22,7 @@ namespace Norrora.IIS.Token
 
         public string getForNewCookie()
         {
-            return DateTime.Now.ToString(this.timeFormat);
+            return DateTime.Now.ToString(this.timeFormat, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public bool isValid(string input)
