@@ -215,7 +215,7 @@ namespace Norrora.RDWeb
 
                     var jsonData = Newtonsoft.Json.JsonConvert.SerializeObject(rSession.getSessionData());
                     responseWrapper.Write(jsonData);
-                    responseWrapper.Headers.Add("accept", "application/json");
+                    responseWrapper.ContentType = "application/json";
 
                     application.CompleteRequest();
                 } else if (isNorroraClearSessionRequest(requestWrapper)) {

@@ -62,7 +62,7 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
-    public class UserPrincipal
+    public class UserPrincipal : IDisposable
     {
         private readonly XElement user;
 
@@ -111,6 +111,10 @@ namespace System.DirectoryServices.AccountManagement
                 throw new InvalidOperationException("Multiple principals contain a matching identity.");
             }
             return found.Count == 0 ? null : new UserPrincipal(found[0]);
+        }
+
+        public void Dispose()
+        {
         }
 
         public override string ToString()

@@ -65,22 +65,24 @@ namespace Norrora.RDWeb.User
                     log.DebugFormat("Searching in context {0}", context);
                     // Returns null for an unknown user, and throws when the name matches more than
                     // one principal.
-                    UserPrincipal principal = UserPrincipal.FindByIdentity(context, identityType, name);
-                    log.DebugFormat("Found {0}", principal);
-
-                    if (principal == null)
+                    using (UserPrincipal principal = UserPrincipal.FindByIdentity(context, identityType, name))
                     {
-                        return null;
+                        log.DebugFormat("Found {0}", principal);
+
+                        if (principal == null)
+                        {
+                            return null;
+                        }
+
+                        return new ADUserData()
+                        {
+                            UPN = principal.UserPrincipalName,
+                            SamAccountName = principal.SamAccountName,
+                            Email = principal.EmailAddress,
+                            SID = principal.Sid.Value,
+                            Domain = context.Name //Hint - only domain part name, without user name
+                        };
                     }
-
-                    return new ADUserData()
-                    {
-                        UPN = principal.UserPrincipalName,
-                        SamAccountName = principal.SamAccountName,
-                        Email = principal.EmailAddress,
-                        SID = principal.Sid.Value,
-                        Domain = context.Name //Hint - only domain part name, without user name
-                    };
                 }
             }
         }

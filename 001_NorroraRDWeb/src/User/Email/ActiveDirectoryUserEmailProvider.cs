@@ -37,11 +37,13 @@ namespace Norrora.RDWeb.User.Email
         public virtual string getEmail(string name, PrincipalContext context)
         {
             string email = "";
-            UserPrincipal userPrincipal = this.findUserPrincipal(name, context);
-            // EmailAddress itself can be null when the attribute is not set.
-            if (userPrincipal != null)
+            using (UserPrincipal userPrincipal = this.findUserPrincipal(name, context))
             {
-                email = userPrincipal.EmailAddress;
+                // EmailAddress itself can be null when the attribute is not set.
+                if (userPrincipal != null)
+                {
+                    email = userPrincipal.EmailAddress;
+                }
             }
             return email;
         }
