@@ -59,7 +59,7 @@ namespace InstallTools {
             }
         }
 
-        public void setModule(string moduleName, string moduleDll, string IHttpType) {
+        public void setModule(string moduleName, string moduleDll, string moduleType) {
  
             var app = this.getApplication();
 
@@ -69,20 +69,20 @@ namespace InstallTools {
 
             ConfigurationElement moduleElement = getOrCreateModuleElement(moduleName, modulesCollection);
 
-            moduleElement["type"] = this.generateTypeInfo(moduleDll, IHttpType);
+            moduleElement["type"] = this.generateTypeInfo(moduleDll, moduleType);
             // An empty preCondition lets the module run for every request, not only managed ones.
             moduleElement["preCondition"] = "";
 
             this.serverManager.CommitChanges();
         }
 
-        private string generateTypeInfo(string moduleDll, string IHttpType) {
+        private string generateTypeInfo(string moduleDll, string moduleType) {
             string name = ModuleInfoDetector.GetName(moduleDll);
             string version = ModuleInfoDetector.GetVersion(moduleDll);
             string culture = ModuleInfoDetector.GetCulture(moduleDll);
             string token = ModuleInfoDetector.GetPublicKeyToken(moduleDll);
 
-            string typeInfo = IHttpType + ", " + name + ", Version=" + version + ", Culture=" + culture + ", PublicKeyToken=" +
+            string typeInfo = moduleType + ", " + name + ", Version=" + version + ", Culture=" + culture + ", PublicKeyToken=" +
                               token;
 
             return typeInfo;

@@ -49,8 +49,7 @@ namespace InstallTools
                 IISModuleManager moduleManager = new IISModuleManager(options.WebApplicationName);
                 moduleManager.setModule(options.ModuleName, options.ModuleDll, options.ModuleType);
                 log.Info("Norrora http module added properly");
-                // A literal 0 is used here, which equals ExitCodes.EXIT_OK.
-                Environment.Exit(0);
+                Environment.Exit(ExitCodes.EXIT_OK);
             }
             catch (System.Exception e)
             {
@@ -68,7 +67,7 @@ namespace InstallTools
                 IISModuleManager moduleManager = new IISModuleManager(removeOptions.WebApplicationName);
                 moduleManager.removeModule(removeOptions.ModuleName);
                 log.Info("Norrora http module removed properly");
-                Environment.Exit(0);
+                Environment.Exit(ExitCodes.EXIT_OK);
             }
             catch (System.Exception e)
             {

@@ -28,8 +28,8 @@ namespace InstallTools.ActionDescriptions
             try
             {
                 log.InfoFormat("Performing operation {0} on app pool {1}...", OperationType, AppPoolName);
-                var si = new ServerManager();
-                var appPool = si.ApplicationPools[AppPoolName];
+                var serverManager = new ServerManager();
+                var appPool = serverManager.ApplicationPools[AppPoolName];
                 if (appPool != null)
                 {
                     // An unknown operation on an existing pool is ignored and still exits with

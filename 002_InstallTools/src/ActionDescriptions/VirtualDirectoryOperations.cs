@@ -38,9 +38,9 @@ namespace InstallTools.ActionDescriptions {
             try
             {
                 log.InfoFormat("Performing operation {0} on virtual directory {1}...", OperationType, VirtualDirectoryName);
-                IISModuleManager IIS = new IISModuleManager(AppName);
+                IISModuleManager moduleManager = new IISModuleManager(AppName);
                 
-                var app = IIS.getApplication();
+                var app = moduleManager.getApplication();
                 // Looked up before the switch; "remove" uses it, while "add" looks it up again.
                 var vDir = app.VirtualDirectories[VirtualDirectoryName];
                 switch (OperationType.ToLower())
@@ -59,7 +59,7 @@ namespace InstallTools.ActionDescriptions {
 
                 // A single commit covers both branches; removing or adding on its own has no
                 // effect until this call.
-                IIS.ServerManager.CommitChanges();
+                moduleManager.ServerManager.CommitChanges();
 
                 Environment.Exit(ExitCodes.EXIT_TRUE);
             }
