@@ -35,8 +35,7 @@ namespace Norrora.RDWeb.MFA
                 ProxyUser = settings.ProxyUser,
                 ProxyPassword = settings.ProxyPassword
             };
-            NorroraLogger norroraLogger = new NorroraLogger();
-            result.Logger = norroraLogger;
+            result.Logger = new NorroraLogger();
             return result;
         }
     }

@@ -48,7 +48,7 @@ namespace Norrora.RDWeb.Settings
             // SecretKey, proxy credentials and session keys are left out of this text; SystemToken
             // is included and gets logged at debug level on every prompt redirect.
             return string.Format("Block when auth fails: {0},  api Url: {1},system token {2}, debug Norrora requests {3}, sendUPN: {4}, maxRequestTimeout: {5}ms, session storage dir: {6}", 
-                this.BlockWhenAuthenticationFails, this.ApiUrl??"null", this.SystemToken??"null",this.DebugNorroraRequests,this.SendUPNAsUserName,this.MaxWaitTimeForNorroraAuthenticationMs,this.SessionStorageDir+"").ToString();
+                this.BlockWhenAuthenticationFails, this.ApiUrl??"null", this.SystemToken??"null",this.DebugNorroraRequests,this.SendUPNAsUserName,this.MaxWaitTimeForNorroraAuthenticationMs,this.SessionStorageDir+"");
         }
     }
 }

@@ -305,8 +305,7 @@ namespace Norrora.RDWeb.promptless
 
         private string consumerParamsToCommandLineArguments(JObject consumerParams)
         {
-            var consumerParamsConverter = new ConsumerParamsToCommandLineArguments();
-            return consumerParamsConverter.Convert(consumerParams);
+            return new ConsumerParamsToCommandLineArguments().Convert(consumerParams);
         }
 
         /// <summary>
@@ -442,8 +441,7 @@ namespace Norrora.RDWeb.promptless
 
         public string Auth(AuthenticationParameters ap)
         {
-            string result = Auth(ap.CallbackUrl, ap.Username, ap.UserEmail, ap.AdditionalParams);
-            return result;
+            return Auth(ap.CallbackUrl, ap.Username, ap.UserEmail, ap.AdditionalParams);
         }
 
         public Credentials GetCredentials(string accessToken)
