@@ -82,10 +82,8 @@ namespace InstallTools {
             string culture = ModuleInfoDetector.GetCulture(moduleDll);
             string token = ModuleInfoDetector.GetPublicKeyToken(moduleDll);
 
-            string typeInfo = moduleType + ", " + name + ", Version=" + version + ", Culture=" + culture + ", PublicKeyToken=" +
-                              token;
-
-            return typeInfo;
+            return moduleType + ", " + name + ", Version=" + version + ", Culture=" + culture + ", PublicKeyToken=" +
+                   token;
         }
 
         private static ConfigurationElement getModule(string moduleName, ConfigurationElementCollection modulesCollection) {

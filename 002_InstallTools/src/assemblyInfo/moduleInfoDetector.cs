@@ -21,8 +21,7 @@ namespace InstallTools.assemblyInfo {
 
         public String GetPublicKeyToken(String moduleDll) {
             String tokenString = "PublicKeyToken=";
-            AssemblyName assemblyName = Assembly.LoadFrom(moduleDll + ".dll").GetName();
-            String moduleName = assemblyName.ToString();
+            String moduleName = Assembly.LoadFrom(moduleDll + ".dll").GetName().ToString();
             int tokenIndex = moduleName.IndexOf(tokenString) + tokenString.Length;
 
             // The token runs to the end of the full name, so it may be "null" for an unsigned
